@@ -38,7 +38,7 @@ internal sealed class CaseStudyPanel : Panel
             // A per-iteration copy, because the loop variable is shared and each click lambda
             // needs its own index.
             int index = i;
-            var button = ExamButton.Make(cs.Tabs[i].Title, outline: true);
+            var button = ExamButton.Make(cs.Tabs[i].Title, light: true);
             button.Margin = new Padding(0, 0, 6, 8);
             button.Click += (_, _) => ShowTab(index);
             _tabs.Controls.Add(button);

@@ -196,6 +196,8 @@ internal sealed partial class ExamForm : Form
         _tick.Tick += (_, _) => UpdateClock();
         // The returned task is discarded; SaveAsync catches LearnApiException itself.
         _autosave.Tick += (_, _) => SaveAsync();
+        // Only the form's own buttons close it; Alt+F4 and the title bar are refused.
+        FormClosing += (_, e) => { if (!_closingAllowed && e.CloseReason == CloseReason.UserClosing) e.Cancel = true; };
         FormClosed += (_, _) => { _tick.Dispose(); _autosave.Dispose(); };
     }
 
@@ -468,6 +470,20 @@ internal sealed partial class ExamForm : Form
         panel.Focus();
     }
 
+    /// <summary>
+    /// Brings the footer up to date for the current item: Previous by position and section lock,
+    /// the flag's text, Check answer while the item is not yet checked, and the item count.
+    /// </summary>
+    private void UpdateNav()
+    {
+        var run = _run!;
+        var item = run.Current;
+        _prev!.Enabled = run.PreviousIndex() != null;
+        _flag!.Text = run.IsFlagged(item) ? "⚑  Marked for review" : "⚐  Mark for review";
+        if (_check != null) _check.Enabled = !run.IsLocked(item);
+        _sub.Text = $"Question {run.Index + 1} of {run.Items.Count}    Candidate: {run.Session.Candidate}";
+    }
+
     // MARK: checking an answer (practice)
 
     internal async Task CheckAsync()
@@ -648,7 +664,7 @@ internal sealed partial class ExamForm : Form
         if (!await _saveGate.WaitAsync(0)) return;
         try
         {
-            await _client.SaveProgressAsync(run.Session.Id, run.Snapshot(includeResponses: true));
+            await _client.SaveProgressAsync(run.Session.Id, run.Snapshot());
             SetStatus("Answers saved.");
         }
         catch (LearnApiException ex) when (ex.Offline)
@@ -712,7 +728,7 @@ internal sealed partial class ExamForm : Form
             ShowBusy("Scoring your " + (run.IsPractice ? "session" : "exam") + "…");
             try
             {
-                _report = await _client.FinishAsync(run.Session.Id, run.Snapshot(includeResponses: true));
+                _report = await _client.FinishAsync(run.Session.Id, run.Snapshot());
                 break;
             }
             catch (LearnApiException ex)

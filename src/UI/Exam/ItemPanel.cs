@@ -112,7 +112,7 @@ internal sealed class ItemPanel : Panel
                                             Margin = new Padding(0, 6, 0, 4) };
             foreach (var exhibit in exhibits)
             {
-                var button = ExamButton.Make("Exhibit: " + exhibit.Title, outline: true);
+                var button = ExamButton.Make("Exhibit: " + exhibit.Title, light: true);
                 // FindForm is called at click time, so the exhibit window gets whatever form holds
                 // the panel by then.
                 button.Click += (_, _) => ExhibitWindow.Show(FindForm(), exhibit);

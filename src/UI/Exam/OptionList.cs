@@ -82,7 +82,7 @@ internal sealed class OptionList : Panel
         // Key options show as correct even if not chosen, chosen options outside the key as wrong,
         // and the rest show no mark.
         foreach (var row in _rows)
-            row.Verdict = key.Contains(row.Option.Id) ? OptionVerdict.Correct
+            row.Verdict = key.Contains(row.Option.Id) ? OptionVerdict.Key
                 : given.Contains(row.Option.Id) ? OptionVerdict.Wrong : OptionVerdict.None;
     }
 

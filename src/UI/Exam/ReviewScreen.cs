@@ -7,9 +7,10 @@
  * refuses can't be chosen here.
  */
 using SyteNor.Core;
-using Ui = SelroNix.Ui;
 
 namespace SyteNor.UI.Exam;
+
+using Ui = SelroNix.Ui;
 
 /// <summary>Pre-submit review modelled closely on the real exam's Review screen: a numbered
 /// grid where each question shows Answered/Incomplete/Unanswered, a flag if marked, and "CS"

@@ -6,15 +6,16 @@
  * lays everything out once without keeping a reference to it.
  */
 using SyteNor.Core;
-using Ui = SelroNix.Ui;
 
 namespace SyteNor.UI.Exam;
+
+using Ui = SelroNix.Ui;
 
 /// Score report card: scaled score, pass/fail against the pass mark, per-domain bars
 /// for the domains tested, and a printable HTML save.
 internal sealed class ScoreReportView : Panel
 {
-    public ScoreReportView(ScoreReport report, IReadOnlyList<DomainDefinition> domains)
+    public ScoreReportView(ScoreReport report, IReadOnlyList<DomainDefinition>? domains = null)
     {
         Dock = DockStyle.Fill;
         AutoScroll = true;
