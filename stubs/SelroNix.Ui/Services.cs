@@ -24,7 +24,7 @@ public sealed class AppUpdates
     /// <summary>Shows the version where the update button would be.</summary>
     public void AddTo(HeaderBar header) => header.AddControl(new Label
     {
-        Text = _name + " " + Application.ProductVersion, AutoSize = true,
+        Text = _name + " " + Application.ProductVersion.Split('+')[0], AutoSize = true,
         ForeColor = Fluent.TextSecondary, Margin = new Padding(8, 10, 0, 0),
     });
 

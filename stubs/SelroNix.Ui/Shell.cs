@@ -198,7 +198,7 @@ public class CardPanel : Panel
 /// <summary>A card with a title, a text, an optional control on the right and a body below.</summary>
 public sealed class SettingCard : CardPanel
 {
-    private readonly TableLayoutPanel _body = new() { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top, BackColor = Color.Transparent };
+    private readonly TableLayoutPanel _body = new() { AutoSize = true, ColumnCount = 1, Location = new Point(16, 16), BackColor = Color.Transparent };
 
     public SettingCard(string glyph, string title, string text, Control? control = null)
     {
@@ -206,7 +206,7 @@ public sealed class SettingCard : CardPanel
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
         Controls.Add(_body);
         var head = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.Transparent, Margin = Padding.Empty };
-        var words = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, BackColor = Color.Transparent };
+        var words = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent };
         words.Controls.Add(new Label { Text = title, AutoSize = true, Font = Fluent.BodyStrong(), ForeColor = Fluent.TextPrimary });
         words.Controls.Add(PageView.Caption(text, new Padding(0, 4, 0, 0), 760));
         head.Controls.Add(words);
