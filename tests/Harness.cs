@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
 using System.Text.Json.Nodes;
 using SyteNor.Api;
 using Xunit;
@@ -45,10 +44,10 @@ public sealed class ServerFixture : IDisposable
     /// <summary>A fresh application folder, as on a PC where the app never ran.</summary>
     public void FreshPc() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "pc-" + Guid.NewGuid().ToString("N")));
 
-    public async Task<LearnClient> SignedIn(string email)
+    public async Task<LearnClient> SignedIn(string email, string? code = null)
     {
         var client = new LearnClient(Url);
-        await client.SignInAsync(email, Password, null, null);
+        await client.SignInAsync(email, Password, code, null);
         return client;
     }
 
@@ -61,28 +60,40 @@ public sealed class ServerFixture : IDisposable
 [CollectionDefinition("server")]
 public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
 
-/// <summary>Runs a test on its own UI thread, pumping Windows Forms messages while it awaits.</summary>
+/// <summary>
+/// Runs tests on one UI thread for the whole run, as Mono's Windows Forms serves one; the test's
+/// awaits continue on that thread's message loop.
+/// </summary>
 internal static class Gui
 {
-    public static void Run(Func<Task> body)
+    private static readonly Lazy<SynchronizationContext> Ui = new(() =>
     {
-        Exception? error = null;
+        var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var task = body();
-            while (!task.IsCompleted)
-            {
-                Application.DoEvents();
-                Thread.Sleep(5);
-            }
-            error = task.Exception?.InnerException;
-            foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
-        });
+            var context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.SetResult(context);
+            Application.Run(new ApplicationContext());
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
-        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
+        return ready.Task.Result;
+    });
+
+    public static void Run(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Ui.Value.Post(async _ =>
+        {
+            Exception? error = null;
+            try { await body(); }
+            catch (Exception e) { error = e; }
+            // Closing every window, modal ones included, ends the message loops below the test.
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+            if (error is null) done.SetResult(true); else done.SetException(error);
+        }, null);
+        done.Task.GetAwaiter().GetResult();
     }
 
     public static async Task Until(Func<bool> done, string what)
