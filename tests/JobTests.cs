@@ -153,6 +153,13 @@ public sealed class JobTests : IDisposable
         await Until(() => form.Report is not null, "the score report");
         Assert.Equal(1, form.Report!.Correct);
         Assert.True(Has<ScoreReportView>(form, v => v.Visible));
+        Later(form, Button(form, "Save score report").PerformClick);
+        var save = await Window<Form>(f => f != form && f != main);
+        var file = Path.Combine(Path.GetTempPath(), $"report-{Guid.NewGuid():N}.html");
+        Find<ComboBox>(save, c => c.Text.EndsWith(".html")).Text = file;
+        Button(save, "Save").PerformClick();
+        await Until(() => File.Exists(file), "the saved report");
+        Assert.Contains("1 of 10 correct", File.ReadAllText(file));
         Button(form, "Close").PerformClick();
         await Until(() => main.Visible, "the main window");
         var rows = await new LearnClient(_server.Url).ResultsAsync();
