@@ -69,7 +69,7 @@ public class LearnClientTests
 public class ScoreReportViewTests
 {
     [Fact]
-    public void The_verdict_follows_passed_and_only_tested_domains_get_bars()
+    public void The_verdict_follows_passed_and_only_tested_domains_get_bars() => Gui.Run(async () =>
     {
         static ScoreReportView View(bool passed) => new(new ScoreReport
         {
@@ -82,5 +82,5 @@ public class ScoreReportViewTests
         Assert.Single(Gui.All(pass).OfType<DomainBar>());
         Assert.True(Gui.Has<Label>(pass, l => l.Text == "Not tested in this session: Routing."));
         Assert.True(Gui.Has<Label>(View(false), l => l.Text == "FAIL"));
-    }
+    });
 }
