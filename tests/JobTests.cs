@@ -70,6 +70,15 @@ public sealed class JobTests : IDisposable
 
     private static void Answer(ExamForm form, char letter) => Find<ItemPanel>(form).HandleLetter(letter);
 
+    /// <summary>A left click on an option's text, through the window messages a mouse sends.</summary>
+    private static void ClickText(ExamForm form, string option)
+    {
+        var text = Find<ReadOnlyText>(Find<OptionRow>(form, r => r.Option.Id == option));
+        var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        foreach (var (message, buttons) in new[] { (0x201, 1), (0x202, 0) })
+            wndProc.Invoke(text, [Message.Create(text.Handle, message, (IntPtr)buttons, (IntPtr)((8 << 16) | 8))]);
+    }
+
     [Fact]
     public void Start_shows_sign_in_and_then_exams_once_the_session_is_kept() => Run(async () =>
     {
@@ -182,6 +191,8 @@ public sealed class JobTests : IDisposable
         await Until(() => exam.Run.CheckResult(item) is not null, "the check");
         Assert.True(exam.Run.IsLocked(item));
         Assert.False(Button(exam, "✔  Check answer").Enabled);
+        var key = exam.Run.CheckResult(item)!.Key!.Options!.Single();
+        Assert.Equal(ExamColors.CorrectTint, Find<OptionRow>(exam, r => r.Option.Id == key).BackColor);
     });
 
     [Fact]
@@ -192,6 +203,9 @@ public sealed class JobTests : IDisposable
         await Intro(form, "I agree - start");
         Assert.Equal(3, form.Run!.Items.Count);
         Answer(form, 'B');
+        Button(form, "Next  ▶").PerformClick();
+        ClickText(form, "A");
+        Assert.Equal(["A"], form.Run.ResponseFor(form.Run.Current)!.Options!);
         Button(form, "End practice").PerformClick();
         await Until(() => form.Report is not null, "the score report");
         Assert.True(form.Report!.Sample);
@@ -221,8 +235,13 @@ public sealed class JobTests : IDisposable
     public void History_opens_a_finished_session_report() => Run(async () =>
     {
         var client = await _server.SignedIn("ben@example.com", "246810");
-        var session = await client.StartAsync(new StartRequest { Exam = "NET-110", Mode = "practice", Sample = true });
-        await client.FinishAsync(session.Id, new ExamRun(session).Snapshot());
+        foreach (var answer in new[] { "C", "B" })
+        {
+            var session = await client.StartAsync(new StartRequest { Exam = "NET-110", Mode = "practice", Sample = true });
+            var run = new ExamRun(session);
+            run.ToggleOption(run.Current, answer);
+            await client.FinishAsync(session.Id, run.Snapshot());
+        }
 
         var main = Open(client);
         Nav(main, "History");
@@ -230,11 +249,15 @@ public sealed class JobTests : IDisposable
         var grid = Find<DataGridView>(history);
         await Until(() => grid.Rows.Count > 0, "the results");
         Assert.Equal("Free sample", grid.Rows[0].Cells[2].Value);
+        // Sorted by score, lowest first, the grid's first row is the older attempt, with none right.
+        grid.Sort(grid.Columns[3], System.ComponentModel.ListSortDirection.Ascending);
         var open = typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)!;
         Later(main, () => open.Invoke(grid, [new DataGridViewCellEventArgs(0, 0)]));
         var report = await Window<ReportWindow>();
         Assert.Contains("Networking", report.Text);
         Assert.True(Has<ScoreReportView>(report, v => v.Visible));
+        Assert.True(Has<Label>(report, l => l.Text.EndsWith("0 of 3 correct (0%)")));
+        Assert.False(Has<Button>(report, b => b.Text == "Score report" && b.Visible));
     });
 
     [Fact]

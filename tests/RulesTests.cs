@@ -84,3 +84,39 @@ public class ScoreReportViewTests
         Assert.True(Gui.Has<Label>(View(false), l => l.Text == "FAIL"));
     });
 }
+
+public class ExamControlTests
+{
+    [Fact]
+    public void A_case_study_question_in_the_answer_review_opens_beside_its_scenario() => Gui.Run(async () =>
+    {
+        var report = new ScoreReport
+        {
+            Items = [new ExamItem { Id = "q7", CaseStudy = "cs1", Stem = "Which link?", Options = [new Choice { Id = "A", Text = "The uplink" }] }],
+            CaseStudies = [new CaseStudy { Id = "cs1", Title = "Branch office", Tabs = [new Exhibit { Title = "Overview", Text = "Two sites." }] }],
+        };
+        using var form = new Form { Size = new Size(1280, 800) };
+        form.Controls.Add(new ReviewAnswersView(report));
+        form.Show();
+        var split = Gui.Find<SplitContainer>(form);
+        await Gui.Until(() => split.Width > 900, "the layout");
+        Assert.Equal((int)(split.Width * 0.42), split.SplitterDistance);
+    });
+
+    [Fact]
+    public void A_tile_grows_when_its_text_wraps_where_it_is_painted() => Gui.Run(async () =>
+    {
+        const string text = "Bring the interface up and check the link lights";
+        using var font = ExamColors.Body(10.5f);
+        var oneLine = TextRenderer.MeasureText(text, font).Width;
+        int Height(int width)
+        {
+            var list = new TileList("Steps", "", numbered: false);
+            list.SetItems([new Choice { Id = "s", Text = text }]);
+            list.FitWidth(width);
+            return list.Height;
+        }
+        // Painted 54 px narrower than its list, the text gets 4 px less than one line needs.
+        Assert.True(Height(oneLine + 50) > Height(oneLine + 200));
+    });
+}

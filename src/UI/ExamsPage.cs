@@ -274,8 +274,8 @@ internal sealed class HistoryPage : PageView
     private readonly DataGridView _grid = new() { Height = 460 };
     private readonly InfoBar _info = new() { Visible = false };
     /// <summary>
-    /// Grid rows are added in this list's order, and row indexes from the grid are used to look
-    /// entries up here.
+    /// Grid rows are added in this list's order; each grid row's Tag holds its entry, so a sorted
+    /// grid still opens the row that was picked.
     /// </summary>
     private List<ResultRow> _rows = new();
 
@@ -296,14 +296,14 @@ internal sealed class HistoryPage : PageView
         _grid.Columns[4].Width = 80;
         _grid.Columns[5].Width = 80;
         // A RowIndex of -1 is the header row, which has no result behind it.
-        _grid.CellDoubleClick += async (_, e) => { if (e.RowIndex >= 0) await OpenAsync(_rows[e.RowIndex]); };
+        _grid.CellDoubleClick += async (_, e) => { if (e.RowIndex >= 0) await OpenAsync((ResultRow)_grid.Rows[e.RowIndex].Tag); };
         _grid.KeyDown += async (_, e) =>
         {
             if (e.KeyCode == Keys.Enter && _grid.CurrentRow is { } row)
             {
                 // Marking the key handled keeps Enter from moving the selection to the next row.
                 e.Handled = true;
-                await OpenAsync(_rows[row.Index]);
+                await OpenAsync((ResultRow)row.Tag);
             }
         };
 
@@ -330,11 +330,11 @@ internal sealed class HistoryPage : PageView
             {
                 // A null Passed counts as Fail, and time is whole minutes by integer division, so
                 // 150 seconds shows "2 min"; a null SecondsUsed leaves the cell empty.
-                _grid.Rows.Add(Ui.DateTimeText(row.StartedUtc), row.ExamName,
+                _grid.Rows[_grid.Rows.Add(Ui.DateTimeText(row.StartedUtc), row.ExamName,
                                row.Sample ? "Free sample" : row.Mode == "exam" ? "Exam" : "Practice",
                                $"{row.Scaled}/1000 ({row.Correct}/{row.Total})",
                                row.Passed == true ? "Pass" : "Fail",
-                               row.SecondsUsed is { } s ? $"{s / 60} min" : "");
+                               row.SecondsUsed is { } s ? $"{s / 60} min" : "")].Tag = row;
             }
 
             _info.Visible = false;
@@ -450,7 +450,8 @@ internal sealed class ReportWindow : Form
 
             body.Controls.Add(c);
             review.Visible = c is ScoreReportView;
-            summary.Visible = !review.Visible;
+            // Read from the view, not review.Visible, which stays false until the window is shown.
+            summary.Visible = c is not ScoreReportView;
         }
 
         CaptureGuard.Protect(this);

@@ -708,6 +708,9 @@ internal sealed partial class ExamForm : Form
             {
                 return;
             }
+            // The clock keeps running behind the questions above; if time ran out meanwhile, the
+            // time-up end has already scored the run.
+            if (_finishing) return;
         }
 
         // Both timers stop before the first await, so no autosave or second time-up runs during

@@ -36,6 +36,8 @@ internal sealed class OptionRow : Panel
         // repaints from flickering.
         DoubleBuffered = true;
         TabStop = true;
+        // A Panel can't take focus by default; the row needs it for Enter, Space and its focus cue.
+        SetStyle(ControlStyles.Selectable, true);
         Margin = new Padding(0, 0, 0, 8);
         // Left padding holds the indicator; right padding keeps text off the edge.
         Padding = new Padding(64, 10, 14, 10);

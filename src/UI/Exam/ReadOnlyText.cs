@@ -2,8 +2,8 @@
  * Makes a `RichTextBox` behave like a wrapping Label. Text, colour, size and strike are stored in
  * fields, and `Apply` turns them into RTF when the handle is created and on each `SetText` after
  * that. `ContentsResized` keeps the height equal to the content. `WndProc` and `OnMouseDown`
- * remove the editing behaviour: no menu, copy, selection or caret. A left press is passed on as a
- * Click.
+ * remove the editing behaviour: no menu, copy, selection or caret. A left click raises Click once,
+ * on release, as the base text box raises it.
  */
 using SyteNor.Core;
 
@@ -91,17 +91,15 @@ internal sealed class ReadOnlyText : RichTextBox
         // Returning before `base.WndProc` swallows the message entirely.
         if (m.Msg is WmContextMenu or WmLButtonDblClk or WmCopy) return;
         base.WndProc(ref m);
-        // Hide the caret whenever the control gets focus.
-        if (m.Msg == WmSetFocus) HideCaret(Handle);
+        // Hide the caret whenever the control gets focus; user32 is only there on Windows.
+        if (m.Msg == WmSetFocus && Environment.OSVersion.Platform == PlatformID.Win32NT) HideCaret(Handle);
     }
 
-    // Click-through: focus goes to the parent, and a left click is forwarded as Click.
+    // Click-through: focus goes to the parent, and the base raises Click when a left click ends.
     protected override void OnMouseDown(MouseEventArgs e)
     {
-        // Focus is handed to the parent first, so the prose never keeps focus. Click is raised on
-        // the press itself.
+        // Focus is handed to the parent first, so the prose never keeps focus.
         Parent?.Focus();
         base.OnMouseDown(e);
-        if (e.Button == MouseButtons.Left) OnClick(e);
     }
 }

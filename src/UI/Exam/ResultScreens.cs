@@ -164,9 +164,17 @@ internal sealed class ReviewAnswersView : Panel
             split.Panel1.Controls.Add(new CaseStudyPanel(cs) { Dock = DockStyle.Fill });
             split.Panel2.Controls.Add(panel);
             _detail.Controls.Add(split);
-            // The splitter is set after the split is added, using 42% of the pane width with a
-            // floor of 260: 1000 gives 420, while 500 gives 210, which is raised to 260.
-            split.SplitterDistance = Math.Max(260, (int)(_detail.ClientSize.Width * 0.42));
+            // The splitter is set once the split is wide enough for it, since the view is built
+            // before it is docked, while the pane is still narrow. It uses 42% of the pane width
+            // with a floor of 260: 1000 gives 420, while 500 gives 210, which is raised to 260.
+            void Place(object? sender, EventArgs e)
+            {
+                if (split.Width < 260 + split.SplitterWidth + split.Panel2MinSize) return;
+                split.SizeChanged -= Place;
+                split.SplitterDistance = Math.Max(260, (int)(_detail.ClientSize.Width * 0.42));
+            }
+            split.SizeChanged += Place;
+            Place(split, EventArgs.Empty);
         }
         else _detail.Controls.Add(panel);
     }

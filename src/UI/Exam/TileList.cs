@@ -101,9 +101,9 @@ internal sealed class TileList : Control
         _tiles.Clear();
         using var font = ExamColors.Body(10.5f);
         float y = Pad + TitleH + Pad;
-        // Reserves 44 pixels for the number column, or 24 for the drag handle, when measuring
-        // wrapped text.
-        int w = Width - Pad * 2 - (Numbered ? 44 : 24);
+        // Reserves 48 pixels for the number column, or 34 for the drag handle, when measuring
+        // wrapped text, so it is measured at the width OnPaint draws it in.
+        int w = Width - Pad * 2 - (Numbered ? 48 : 34);
         foreach (var it in _items)
         {
             int h = TextRenderer.MeasureText(it.Text, font, new Size(w, int.MaxValue),
