@@ -703,8 +703,9 @@ internal sealed partial class ExamForm : Form
             {
                 return;
             }
-            // Exam runs need a second confirmation; practice runs end after one.
-            if (!run.IsPractice && !Ask("Are you sure? You won't be able to change any answer after this.", "End Exam"))
+            // Exam runs need a second confirmation, unless time ran out during the first; practice
+            // runs end after one.
+            if (!run.IsPractice && !_finishing && !Ask("Are you sure? You won't be able to change any answer after this.", "End Exam"))
             {
                 return;
             }
