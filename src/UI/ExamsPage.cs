@@ -273,11 +273,6 @@ internal sealed class HistoryPage : PageView
     private readonly LearnClient _client;
     private readonly DataGridView _grid = new() { Height = 460 };
     private readonly InfoBar _info = new() { Visible = false };
-    /// <summary>
-    /// Grid rows are added in this list's order; each grid row's Tag holds its entry, so a sorted
-    /// grid still opens the row that was picked.
-    /// </summary>
-    private List<ResultRow> _rows = new();
 
     public HistoryPage(LearnClient client) : base("History", "Your finished exams and practice sessions. Double-click one for its score report and every answer with its explanation.")
     {
@@ -322,11 +317,11 @@ internal sealed class HistoryPage : PageView
         if (!_client.HasSession) return;
         try
         {
-            // The list is replaced before the grid is cleared and refilled, so both hold the same
-            // rows in the same order.
-            _rows = await _client.ResultsAsync();
+            // The results are fetched before the grid is cleared and refilled; each grid row's Tag
+            // holds its result, so a sorted grid still opens the row that was picked.
+            var rows = await _client.ResultsAsync();
             _grid.Rows.Clear();
-            foreach (var row in _rows)
+            foreach (var row in rows)
             {
                 // A null Passed counts as Fail, and time is whole minutes by integer division, so
                 // 150 seconds shows "2 min"; a null SecondsUsed leaves the cell empty.
