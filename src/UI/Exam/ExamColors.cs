@@ -7,10 +7,9 @@ using static SelroNix.Ui.Fluent;
 namespace SyteNor.UI.Exam;
 
 /// <summary>
-///     Exam palette (design: visual-style-and-layout-design.md §3): SelroNix Learn keeps the
-///     brand teal (#0D9488) as its accent instead of the seam's green (§3.3) — the main entry
-///     paints its top bands deep teal with white, canvas is light gray #F3F4F4 (§3.4),
-///     correct #0F7B0F / wrong #C42B1C (§3.5).
+///     Exam palette: SelroNix Learn keeps the brand teal (#0D9488) as its accent — the main
+///     entry paints its top bands deep teal with white, canvas is light gray #F3F4F4,
+///     correct #0F7B0F / wrong #C42B1C.
 /// </summary>
 internal static class ExamColors
 {

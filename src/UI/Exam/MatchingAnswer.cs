@@ -10,9 +10,8 @@ using SyteNor.Core;
 namespace SyteNor.UI.Exam;
 
 /// <summary>
-///     Drag each item on the left onto the one it matches on the right (design
-///     question-types-and-answering-design.md §3.4). Dragging it back returns an item
-///     to the left.
+///     Drag each item on the left onto the one it matches on the right. Dragging it back
+///     returns an item to the left.
 /// </summary>
 internal sealed class MatchingAnswer : TableLayoutPanel
 {

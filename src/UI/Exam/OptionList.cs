@@ -7,8 +7,7 @@
 namespace SyteNor.UI.Exam;
 
 /// <summary>
-///     Multiple-choice options stacked with a fixed gap; rows can be struck out as excluded
-///     (design: question-types-and-answering-design.md §3.8).
+///     Multiple-choice options stacked with a fixed gap; rows can be struck out as excluded.
 /// </summary>
 internal sealed class OptionList : Panel
 {

@@ -10,7 +10,7 @@ using SyteNor.Core;
 namespace SyteNor.UI.Exam;
 
 /// <summary>
-///     Put the steps in the right order (design: question-types-and-answering-design.md §3.3).
+///     Put the steps in the right order.
 ///     Two lists (available steps, answer area); Add/Remove/Up/Down buttons and drag.
 /// </summary>
 internal sealed class OrderingAnswer : TableLayoutPanel
