@@ -10,8 +10,8 @@ using SyteNor.Core;
 namespace SyteNor.UI.Exam;
 
 /// <summary>
-/// Tabel-tekstdel tegnet som et gitter med overskriftsrække og linjer mellem
-/// cellerne.
+/// A table exhibit drawn as a grid with a header row and lines between the
+/// cells.
 /// </summary>
 internal sealed class TableView : Control
 {
@@ -29,8 +29,8 @@ internal sealed class TableView : Control
         AccessibleRole = AccessibleRole.Table;
     }
 
-    /// <summary>Lægger tabellen ud til den givne bredde (kolonnerne deles
-    /// efter indhold) og sætter højden.</summary>
+    /// <summary>Lays the table out at the given width (the columns shared out by
+    /// their content) and sets the height.</summary>
     public void FitWidth(int width)
     {
         Width = width;

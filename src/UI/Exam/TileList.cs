@@ -13,8 +13,8 @@ using SyteNor.Core;
 namespace SyteNor.UI.Exam;
 
 /// <summary>
-/// Liste af svar-elementer: et element kan trækkes til en anden liste eller
-/// vælges med op/ned-tasterne.
+/// A list of answer tiles: a tile can be dragged to another list or chosen with
+/// the up and down keys.
 /// </summary>
 internal sealed class TileList : Control
 {
@@ -58,11 +58,11 @@ internal sealed class TileList : Control
     public IReadOnlyList<Choice> Items => _items;
     public Choice? Selected => _selected;
 
-    /// <summary>Element trukket hertil, med indsætningsindeks.</summary>
+    /// <summary>A tile dragged here, with its insertion index.</summary>
     public event Action<TileDrag, int /*insertIndex*/>? Dropped;
-    /// <summary>Brugeren klikkede i boksen uden for et element.</summary>
+    /// <summary>The user clicked in the box outside every tile.</summary>
     public event Action<TileList>? BoxClicked;
-    /// <summary>Valgets markør ændret (klik/tastatur).</summary>
+    /// <summary>The selection moved (click or keyboard).</summary>
     public event Action<TileList, Choice?>? SelectionChanged;
 
     public void SetItems(IEnumerable<Choice> items)
@@ -83,7 +83,7 @@ internal sealed class TileList : Control
         Invalidate();
     }
 
-    /// <summary>Viser rigtig/forkert pr. element (verdikt-tilstanden).</summary>
+    /// <summary>Shows each tile as right or wrong (the verdict state).</summary>
     public void ShowVerdicts(Dictionary<string, bool>? verdicts)
     {
         _verdicts = verdicts;
@@ -280,7 +280,7 @@ internal sealed class TileList : Control
             }
             else
             {
-                // Træk-håndtag.
+                // Drag handle.
                 using var brush = new SolidBrush(Color.FromArgb(160, 168, 167));
                 for (int r = 0; r < 3; r++)
                     for (int cIdx = 0; cIdx < 2; cIdx++)
@@ -304,5 +304,5 @@ internal sealed class TileList : Control
     }
 }
 
-/// <summary>Træk-payload: element + hvorfra det kommer.</summary>
+/// <summary>Drag payload: the tile and the list it comes from.</summary>
 internal sealed record TileDrag(TileList From, Choice Choice);
