@@ -38,11 +38,11 @@ internal sealed class AccountPage : PageView
             var account = await _client.AccountAsync();
             _info.Visible = false;
             foreach (var old in _list.Controls.Cast<Control>().ToList()) { _list.Controls.Remove(old); old.Dispose(); }
-            Li(new SettingCard(Ui.AccountGlyph, account.Email,
+            AddCard(new SettingCard(Ui.AccountGlyph, account.Email,
                 "Two-step sign-in is " + (account.TwoFactor ? "on." : "off.")));
-            Li(new SettingCard(Ui.ExamGlyph, "Passes", account.Passes.Count == 0 ? "No passes yet."
+            AddCard(new SettingCard(Ui.ExamGlyph, "Passes", account.Passes.Count == 0 ? "No passes yet."
                 : string.Join("\n", account.Passes.Select(p => $"{p.Name}: {Ui.Date(p.FromUtc)} to {Ui.Date(p.UntilUtc)}"))));
-            Li(new SettingCard(Ui.PcGlyph, "PCs signed in", string.Join("\n", account.Devices.Select(d =>
+            AddCard(new SettingCard(Ui.PcGlyph, "PCs signed in", string.Join("\n", account.Devices.Select(d =>
                 d.Name + (d.ThisDevice ? " (this PC)" : "") + $" - last used {Ui.DateTimeText(d.LastSeenUtc)}"))));
         }
         catch (LearnApiException exception) when (exception.Code != "signed_out")
@@ -61,7 +61,7 @@ internal sealed class AccountPage : PageView
         SignedOut?.Invoke();
     }
 
-    private void Li(Control c)
+    private void AddCard(Control c)
     {
         c.Dock = DockStyle.Top;
         c.Margin = new Padding(0, 0, 0, 10);

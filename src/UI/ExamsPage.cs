@@ -93,31 +93,31 @@ internal sealed class ExamsPage : PageView
             // The remaining minutes are truncated and clamped at zero, so a deadline 12.6 minutes
             // away shows 12 and a passed deadline shows 0; a session without a deadline gets no
             // clock text.
-            var where = session.DeadlineUtc is { } deadline
+            var clock = session.DeadlineUtc is { } deadline
                 ? $" - {Math.Max(0, (int)(deadline - DateTime.UtcNow).TotalMinutes)} minutes left on the clock"
                 : "";
             // The label checks Sample first, so a sample reads "free sample" whatever its mode,
             // and any mode other than "exam" reads as practice.
             var card = new SettingCard(Ui.ResumeGlyph,
                 "Carry on: " + session.ExamName + (session.Sample ? " free sample" : session.Mode == "exam" ? " exam" : " practice"),
-                $"Started {Ui.DateTimeText(session.StartedUtc)}, {session.Items} questions{where}.");
+                $"Started {Ui.DateTimeText(session.StartedUtc)}, {session.Items} questions{clock}.");
             var resume = Button("Resume", Ui.PlayGlyph, FluentButtonKind.Accent);
             // Each iteration has its own session variable, so each Resume button resumes its own
             // session id.
             resume.Click += async (_, _) => await ResumeAsync(session.Id);
             card.AddBody(Row(resume));
-            Li(card);
+            AddCard(card);
         }
 
         // Open sessions are still listed above this card when the exam list is empty.
         if (exams.Count == 0)
         {
-            Li(new SettingCard(Ui.ExamGlyph, "No exams yet", "New exams are on the way."));
+            AddCard(new SettingCard(Ui.ExamGlyph, "No exams yet", "New exams are on the way."));
         }
 
         foreach (var exam in exams)
         {
-            Li(ExamCard(exam));
+            AddCard(ExamCard(exam));
         }
 
         _list.ResumeLayout();
@@ -229,7 +229,7 @@ internal sealed class ExamsPage : PageView
         SessionEnded?.Invoke();
     }
 
-    private void Li(Control c)
+    private void AddCard(Control c)
     {
         // Top docking inside the single-column table stacks the cards full width, 10 pixels apart.
         c.Dock = DockStyle.Top;
@@ -421,8 +421,8 @@ internal sealed class ReportWindow : Form
         save.Click += (_, _) => ScoreReportView.SaveHtml(this, report);
         var review = ExamButton.Make("Review answers", false);
         var summary = ExamButton.Make("Score report", false);
-        review.Click += (_, _) => Show2(new ReviewAnswersView(report));
-        summary.Click += (_, _) => Show2(new ScoreReportView(report));
+        review.Click += (_, _) => ShowView(new ReviewAnswersView(report));
+        summary.Click += (_, _) => ShowView(new ScoreReportView(report));
         bar.Controls.AddRange(new Control[] { close, save, review, summary });
 
         Controls.Add(body);
@@ -431,11 +431,11 @@ internal sealed class ReportWindow : Form
         Controls.Add(bar);
         // The local function can be called before its declaration below; the report view is the
         // starting content.
-        Show2(new ScoreReportView(report));
+        ShowView(new ScoreReportView(report));
 
         // Replaces the panel's content, disposing the old view, then shows only the button for the
         // view that is not on screen.
-        void Show2(Control c)
+        void ShowView(Control c)
         {
             foreach (var old in body.Controls.Cast<Control>().ToList())
             {

@@ -444,8 +444,8 @@ internal sealed partial class ExamForm : Form
 
         // A case-study question gets a vertical split, with the scenario on the left and the
         // question on the right.
-        var caseStudyItem = run.CaseStudyOf(item);
-        if (caseStudyItem != null)
+        var study = run.CaseStudyOf(item);
+        if (study != null)
         {
             var split = new SplitContainer
             {
@@ -454,7 +454,7 @@ internal sealed partial class ExamForm : Form
                 SplitterWidth = 5,
                 Orientation = Orientation.Vertical,
             };
-            var caseStudy = new CaseStudyPanel(caseStudyItem) { Dock = DockStyle.Fill };
+            var caseStudy = new CaseStudyPanel(study) { Dock = DockStyle.Fill };
             split.Panel1.Controls.Add(caseStudy);
             split.Panel2.Controls.Add(panel);
             _body.Controls.Add(split);

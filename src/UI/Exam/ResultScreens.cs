@@ -13,14 +13,14 @@ namespace SyteNor.UI.Exam;
 
 internal sealed class DomainBar : Control
 {
-    private readonly DomainScore _d;
-    public DomainBar(DomainScore d)
+    private readonly DomainScore _score;
+    public DomainBar(DomainScore score)
     {
-        _d = d; DoubleBuffered = true; Size = new Size(820, 44);
+        _score = score; DoubleBuffered = true; Size = new Size(820, 44);
         Margin = new Padding(0, 0, 0, 4);
         // Screen readers get the same rating and count that OnPaint draws, since the bar has no
         // child text controls.
-        AccessibleName = $"{d.Name}: {d.Rating}, {d.Correct} of {d.Total}";
+        AccessibleName = $"{score.Name}: {score.Rating}, {score.Correct} of {score.Total}";
     }
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -29,25 +29,25 @@ internal sealed class DomainBar : Control
         g.Clear(ExamColors.Page);
         using var titleFont = ExamColors.Body(10.5f);
         using var small = ExamColors.Body(9.5f);
-        TextRenderer.DrawText(g, $"{_d.Number}. {_d.Name}", titleFont, new Rectangle(0, 2, 420, 20), ExamColors.Text,
+        TextRenderer.DrawText(g, $"{_score.Number}. {_score.Name}", titleFont, new Rectangle(0, 2, 420, 20), ExamColors.Text,
             TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
         // The colour is picked by prefix: ratings starting with "Above" are green, ones starting
         // with "Near" use the flag colour, and every other rating is drawn as danger.
-        var color = _d.Rating.StartsWith("Above") ? ExamColors.Correct
-            : _d.Rating.StartsWith("Near") ? ExamColors.Flag
+        var color = _score.Rating.StartsWith("Above") ? ExamColors.Correct
+            : _score.Rating.StartsWith("Near") ? ExamColors.Flag
             : ExamColors.Danger;
-        TextRenderer.DrawText(g, $"{_d.Rating} · {_d.Correct}/{_d.Total}", small, new Rectangle(560, 4, 260, 20), color,
+        TextRenderer.DrawText(g, $"{_score.Rating} · {_score.Correct}/{_score.Total}", small, new Rectangle(560, 4, 260, 20), color,
             TextFormatFlags.Right);
         var track = new RectangleF(0, 26, Width - 2, 10);
         using (var b = new SolidBrush(Color.FromArgb(236, 239, 238))) using (var p = SelroNix.Ui.Fluent.RoundedRect(track, 5)) g.FillPath(b, p);
         // A zero percent leaves the grey track empty instead of drawing a minimum-width stub.
-        if (_d.Percent > 0)
+        if (_score.Percent > 0)
         {
             using var b = new SolidBrush(ExamColors.Accent);
             // The fill is at least 10 wide, so a small share still shows a rounded cap: at the
             // default width the track is 818, so 1% gives 8.18, which is raised to 10, while 50%
             // gives 409.
-            using var p = SelroNix.Ui.Fluent.RoundedRect(new RectangleF(0, 26, Math.Max(10, track.Width * _d.Percent / 100f), 10), 5);
+            using var p = SelroNix.Ui.Fluent.RoundedRect(new RectangleF(0, 26, Math.Max(10, track.Width * _score.Percent / 100f), 10), 5);
             g.FillPath(b, p);
         }
     }

@@ -1,8 +1,8 @@
 /*
  * Presents every exam item as a box in a wrapping grid below a summary and three filter buttons.
  * It reports the user's choice through ItemChosen and ReviewRequested instead of navigating
- * itself. Layout_ computes each box's rectangle into _boxes and stacks the header controls above
- * the grid. The painter and both mouse handlers read that same list, so Layout_ rebuilds it on
+ * itself. Relayout computes each box's rectangle into _boxes and stacks the header controls above
+ * the grid. The painter and both mouse handlers read that same list, so Relayout rebuilds it on
  * every resize. _run.CanVisit gates the hand cursor, the click and the locked look, so an item it
  * refuses can't be chosen here.
  */
@@ -71,13 +71,13 @@ internal sealed class ReviewScreen : Panel
             BackColor = ExamColors.Page,
             WrapContents = false,
         };
-        var buttonFactory = new (string Label, ReviewFilter Filter)[]
+        var filters = new (string Label, ReviewFilter Filter)[]
         {
             ("Review all", ReviewFilter.All),
             ("Review incomplete", ReviewFilter.Incomplete),
             ("Review marked", ReviewFilter.Marked),
         };
-        foreach (var (label, filter) in buttonFactory)
+        foreach (var (label, filter) in filters)
         {
             var b = ExamButton.Make(label, light: true);
             // Each iteration's deconstructed filter is a fresh variable, so every button raises
@@ -111,11 +111,11 @@ internal sealed class ReviewScreen : Panel
             // bounds are tested rather than the index, since index 0 would pick question 1.
             if (hit.bounds != Rectangle.Empty && _run.CanVisit(hit.index)) ItemChosen?.Invoke(hit.index);
         };
-        Resize += (_, _) => Layout_();
-        Layout_();
+        Resize += (_, _) => Relayout();
+        Relayout();
     }
 
-    private void Layout_()
+    private void Relayout()
     {
         // 72 is the panel's left plus right padding. The width never drops below one box plus a
         // gap.

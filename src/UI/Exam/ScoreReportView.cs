@@ -128,20 +128,20 @@ internal sealed class ScoreReportView : Panel
         // Cancelling the dialog writes nothing.
         if (dialog.ShowDialog(owner) != DialogResult.OK) return;
         // Text from the report is HTML-encoded before insertion, while numbers go in as they are.
-        string E(string s) => System.Net.WebUtility.HtmlEncode(s);
+        string Encode(string s) => System.Net.WebUtility.HtmlEncode(s);
         var page = new System.Text.StringBuilder();
         page.Append("<!doctype html><html><head><meta charset='utf-8'><title>Score report</title><style>" +
                     "body{font-family:Segoe UI,Arial,sans-serif;max-width:760px;margin:40px auto;color:#1A1A1A}" +
                     "h1{color:#0F766E}.big{font-size:48px;font-weight:800;color:#0F766E}" +
                     ".bar{height:10px;background:#EEE;border-radius:5px}.bar span{display:block;height:10px;background:#0D9488;border-radius:5px}" +
                     "td{padding:6px 10px 6px 0;vertical-align:middle}</style></head><body>");
-        page.Append($"<h1>Score report</h1><p>{E(report.ExamName)}{(report.Sample ? " (free sample)" : report.Mode == "practice" ? " (practice)" : "")}<br>{E(report.Candidate)} &middot; {report.FinishedUtc.ToLocalTime():d MMMM yyyy HH:mm}</p>");
+        page.Append($"<h1>Score report</h1><p>{Encode(report.ExamName)}{(report.Sample ? " (free sample)" : report.Mode == "practice" ? " (practice)" : "")}<br>{Encode(report.Candidate)} &middot; {report.FinishedUtc.ToLocalTime():d MMMM yyyy HH:mm}</p>");
         page.Append($"<p><span class='big'>{report.Scaled}</span> / 1000 &nbsp; <strong style='color:{(report.Passed ? "#0F7B0F" : "#C42B1C")}'>{(report.Passed ? "PASS" : "FAIL")}</strong> &nbsp; (pass mark {report.PassScaled}; {report.Correct} of {report.Total} correct)</p>");
         page.Append("<table>");
         // This uses the same filter as the on-screen bars. Each domain's Percent becomes the CSS
         // width of the filled span, so a value from 0 to 100 fills the bar proportionally.
         foreach (var score in report.Domains.Where(d => d.Total > 0))
-            page.Append($"<tr><td>{E(score.Name)}</td><td style='width:220px'><div class='bar'><span style='width:{score.Percent}%'></span></div></td><td>{E(score.Rating)}</td><td>{score.Correct}/{score.Total}</td></tr>");
+            page.Append($"<tr><td>{Encode(score.Name)}</td><td style='width:220px'><div class='bar'><span style='width:{score.Percent}%'></span></div></td><td>{Encode(score.Rating)}</td><td>{score.Correct}/{score.Total}</td></tr>");
         page.Append("</table><p style='color:#5D5D5D;font-size:13px'>SelroNix Learn practice score - SelroNix's own questions, not affiliated with the certification body.</p></body></html>");
         // The file is written with the framework's default UTF-8 encoding, matching the page's
         // meta charset. Any I/O exception from the write reaches the caller.
