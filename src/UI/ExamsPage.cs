@@ -410,7 +410,7 @@ internal sealed class ReportWindow : Form
         ShowInTaskbar = false;
         // The icon comes from the running executable; any failure is ignored and the form keeps
         // its default icon.
-        try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath); } catch { }
 
         var body = new Panel { Dock = DockStyle.Fill };
         // Right-to-left flow puts the first control added, Close, at the right edge.

@@ -55,7 +55,7 @@ internal sealed class MainForm : Form
             new Label { Text = "Practice exams that feel like the real test centre." });
         _buy = _header.AddAction("Buy a pass", Fluent.Glyph.Cart);
         _buy.Click += (_, _) => Ui.Open(_client.WebUrl("account"));
-        _updates = new AppUpdates(this, $"SelroNix Learn", "learn");
+        _updates = new AppUpdates(this, "SelroNix Learn", "learn");
         _updates.AddTo(_header);
 
         // Account and settings live behind the hamburger - so those two sections are

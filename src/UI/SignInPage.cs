@@ -115,7 +115,7 @@ internal sealed class SignInPage : PageView
                 using var dialog = new FormDialog("Signed in on two PCs already", FindForm()?.Icon, "Sign that PC out", "SelroNix Learn can be signed in on two PCs at a time. Choose one to sign out - it will ask for the password next time it's used.");
                 // Lists the PCs in the order they were returned with the first preselected, so the
                 // combo's SelectedIndex maps straight back into used below.
-                var choice = dialog.AddChoice("PC", System.Linq.Enumerable.Select(used, d => $"{d.Name} (last used {Ui.Date(d.LastSeenUtc)})"), 0, width: 240);
+                var choice = dialog.AddChoice("PC", used.Select(d => $"{d.Name} (last used {Ui.Date(d.LastSeenUtc)})"), 0, width: 240);
                 // Cancelling leaves _replace unchanged and just re-enables the button.
                 if (dialog.ShowDialog(FindForm()!) != DialogResult.OK) return;
                 _replace = used[((ComboBox)choice).SelectedIndex].Id;

@@ -127,7 +127,7 @@ internal sealed partial class ExamForm : Form
         Size = new Size(1360, 880);
         try
         {
-            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath);
+            Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath);
         }
         catch
         {
@@ -147,13 +147,13 @@ internal sealed partial class ExamForm : Form
             Padding = new Padding(16, 12, 16, 12) };
         _body = new Panel { Dock = DockStyle.Fill, BackColor = ExamColors.Page };
 
-        _title = new Label { AutoSize = true, ForeColor = System.Drawing.Color.White,
-            Font = ExamColors.Body(13, System.Drawing.FontStyle.Bold), Location = new Point(20, 10) };
+        _title = new Label { AutoSize = true, ForeColor = Color.White,
+            Font = ExamColors.Body(13, FontStyle.Bold), Location = new Point(20, 10) };
         _sub = new Label { AutoSize = true, ForeColor = ExamColors.BandSubtle,
             Font = ExamColors.Body(10.5f), Location = new Point(20, 42) };
 
-        _clock = new Label { AutoSize = true, ForeColor = System.Drawing.Color.White,
-            Font = ExamColors.Body(13, System.Drawing.FontStyle.Bold), Cursor = Cursors.Hand,
+        _clock = new Label { AutoSize = true, ForeColor = Color.White,
+            Font = ExamColors.Body(13, FontStyle.Bold), Cursor = Cursors.Hand,
             Anchor = AnchorStyles.Top | AnchorStyles.Right };
         _clockCaption = new Label { AutoSize = true, ForeColor = ExamColors.BandSubtle,
             Font = ExamColors.Body(9.5f), Anchor = AnchorStyles.Top | AnchorStyles.Right };
@@ -278,7 +278,7 @@ internal sealed partial class ExamForm : Form
 
         var page = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ExamColors.Page,
             Padding = new Padding(60, 40, 60, 40) };
-        var title = new Label { Text = heading, AutoSize = true, Font = ExamColors.Body(18, System.Drawing.FontStyle.Bold),
+        var title = new Label { Text = heading, AutoSize = true, Font = ExamColors.Body(18, FontStyle.Bold),
             ForeColor = ExamColors.AccentDark, Location = new Point(60, 40) };
         var body = new ReadOnlyText(12) { Location = new Point(60, 96) };
         body.SetText(text);
@@ -603,8 +603,8 @@ internal sealed partial class ExamForm : Form
         {
             UpdateClockText(left, "Time remaining");
             // The clock turns warning-coloured at 15 minutes left and light red at 5.
-            _clock.ForeColor = left <= TimeSpan.FromMinutes(5) ? System.Drawing.Color.FromArgb(255, 180, 168)
-                : left <= TimeSpan.FromMinutes(15) ? ExamColors.Warning : System.Drawing.Color.White;
+            _clock.ForeColor = left <= TimeSpan.FromMinutes(5) ? Color.FromArgb(255, 180, 168)
+                : left <= TimeSpan.FromMinutes(15) ? ExamColors.Warning : Color.White;
             // The 15-minute notice needs a session over 30 minutes and fires only between 5 and 15
             // minutes left. A 20-minute session, or one resumed with 3 minutes left, never shows
             // it.
@@ -816,7 +816,7 @@ internal sealed partial class ExamForm : Form
         {
             Text = text,
             Dock = DockStyle.Fill,
-            TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
+            TextAlign = ContentAlignment.MiddleCenter,
             Font = ExamColors.Body(14),
             ForeColor = ExamColors.Muted,
         });

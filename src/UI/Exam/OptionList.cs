@@ -4,6 +4,8 @@
  * calls `ShowSelection` to show the result. Strike marks go straight into the set handed in by the
  * caller.
  */
+using SyteNor.Core;
+
 namespace SyteNor.UI.Exam;
 
 /// <summary>
@@ -12,20 +14,20 @@ namespace SyteNor.UI.Exam;
 internal sealed class OptionList : Panel
 {
     private const int Gap = 8;
-    private readonly SyteNor.Core.ExamItem _item;
+    private readonly ExamItem _item;
     /// <summary>
     /// The same set object the caller passed in, so strikes made here are seen by the caller.
     /// </summary>
     private readonly HashSet<string> _struck;
     private readonly List<OptionRow> _rows = new();
 
-    public OptionList(SyteNor.Core.ExamItem item, HashSet<string> struck)
+    public OptionList(ExamItem item, HashSet<string> struck)
     {
         _item = item;
         _struck = struck;
         BackColor = ExamColors.Page;
         Margin = new Padding(0, 6, 0, 0);
-        foreach (var option in item.Options ?? new List<SyteNor.Core.Choice>())
+        foreach (var option in item.Options ?? new List<Choice>())
         {
             // The item type "multiple" selects the row style for many answers; any other type gets
             // single-choice rows.

@@ -45,7 +45,7 @@ internal sealed class OptionRow : Panel
         Cursor = Cursors.Hand;
 
         _text = new ReadOnlyText(11.5f);
-        _text.SetText(option.Text, null);
+        _text.SetText(option.Text);
         _text.BackColor = ExamColors.Page;
         _text.Cursor = Cursors.Hand;
         _text.Dock = DockStyle.Top;

@@ -44,7 +44,7 @@ internal sealed class ReviewScreen : Panel
         Padding = new Padding(36, 24, 36, 24);
         Ui.FluentInput.DarkScrollBars(this);
 
-        var heading = new Label
+        _heading = new Label
         {
             Text = "Review screen",
             AutoSize = true,
@@ -52,7 +52,7 @@ internal sealed class ReviewScreen : Panel
             ForeColor = ExamColors.AccentDark,
             Location = new Point(36, 22),
         };
-        var summary = new Label
+        _summary = new Label
         {
             AutoSize = true,
             Font = ExamColors.Body(11f),
@@ -61,10 +61,7 @@ internal sealed class ReviewScreen : Panel
             Text = $"{run.Items.Count - run.CountIncomplete} answered · {run.CountIncomplete} incomplete or unanswered · {run.CountMarked} marked for review. " +
                    "Click a question to go to it.",
         };
-        _heading = heading;
-        _summary = summary;
-
-        var buttons = new FlowLayoutPanel
+        _buttons = new FlowLayoutPanel
         {
             AutoSize = true,
             Location = new Point(36, 96),
@@ -83,13 +80,12 @@ internal sealed class ReviewScreen : Panel
             // Each iteration's deconstructed filter is a fresh variable, so every button raises
             // its own filter.
             b.Click += (_, _) => ReviewRequested?.Invoke(filter);
-            buttons.Controls.Add(b);
+            _buttons.Controls.Add(b);
         }
-        _buttons = buttons;
 
-        Controls.Add(heading);
-        Controls.Add(summary);
-        Controls.Add(buttons);
+        Controls.Add(_heading);
+        Controls.Add(_summary);
+        Controls.Add(_buttons);
         Controls.Add(_grid);
 
         _grid.Paint += PaintGrid;

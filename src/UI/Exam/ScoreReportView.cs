@@ -71,7 +71,7 @@ internal sealed class ScoreReportView : Panel
             ForeColor = ExamColors.Muted,
             Margin = new Padding(0, 34, 24, 0),
         });
-        var verdict = new Label
+        scoreRow.Controls.Add(new Label
         {
             Text = report.Passed ? "PASS" : "FAIL",
             AutoSize = true,
@@ -80,8 +80,7 @@ internal sealed class ScoreReportView : Panel
             Margin = new Padding(0, 22, 16, 0),
             BackColor = report.Passed ? ExamColors.CorrectTint : ExamColors.WrongTint,
             ForeColor = report.Passed ? ExamColors.Correct : ExamColors.Danger,
-        };
-        scoreRow.Controls.Add(verdict);
+        });
         scoreRow.Controls.Add(new Label
         {
             AutoSize = true,
