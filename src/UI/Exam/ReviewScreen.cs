@@ -113,9 +113,8 @@ internal sealed class ReviewScreen : Panel
 
     private void Relayout()
     {
-        // 72 is the panel's left plus right padding. The width never drops below one box plus a
-        // gap.
-        int width = Math.Max(BoxW + Gap, ClientSize.Width - 72);
+        // The width never drops below one box plus a gap.
+        int width = Math.Max(BoxW + Gap, ClientSize.Width - Padding.Horizontal);
         // The extra Gap covers the last column, which needs no trailing gap. An 800-wide area
         // gives 810 / 178 = 4 columns.
         int columns = Math.Max(1, (width + Gap) / (BoxW + Gap));
